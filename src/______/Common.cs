@@ -34,7 +34,7 @@ namespace 卡轨式温湿度上位机
           
 
         }
-        public static object json = null;
+        public static dynamic json = null;
         public static string resourcePath = $"pack://application:,,,/通用配置软件;component/";
 
         public static string basepath = AppDomain.CurrentDomain.BaseDirectory;

@@ -1,4 +1,3 @@
-using kj_GUI.Val;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
