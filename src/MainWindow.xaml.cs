@@ -229,7 +229,7 @@ namespace TalleRel
                 {
                     string sFileName = "TalleRel_" + sVersion + ".zip";
                     WebClient wc = new WebClient();
-                    string str = wc.DownloadString("http://203.0.113.10:2345/Home/Update?sVersion=" + sFileName);
+                    string str = wc.DownloadString(Properties.Settings.Default.UpdateServer + "/Home/Update?sVersion=" + sFileName);
                     dynamic json = JsonConvert.DeserializeObject(str);
                     if (json != null && json["status"].ToString() != "" && json["status"].ToString() == "True")
                     {
