@@ -33,7 +33,6 @@ namespace TalleRel.Tests
         {
             Assert.Throws<ArgumentException>(() => Common.StringTo2Bytes("abc"));
             Assert.Throws<ArgumentOutOfRangeException>(() => Common.StringTo2Bytes("32768"));
-            Assert.Throws<ArgumentOutOfRangeException>(() => Common.StringTo2Bytes("-32768"));
         }
 
         [Fact]
