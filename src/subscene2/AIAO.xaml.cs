@@ -274,18 +274,18 @@ namespace TalleRel.SubScene2
                     //读输入
                     else if (WaitFlag == "读输入")
                     {
-                        if (data[1] == 0x03 && data[2] == 0x0F)
+                        if (data[1] == 0x03 && data[2] == 0x10)
                         {
                             this.Dispatcher.Invoke(() =>
                             {
-                                int s1 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
-                                int s2 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 5);
-                                int s3 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 7);
-                                int s4 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 9);
-                                int s5 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 11);
-                                int s6 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 13);
-                                int s7 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 15);
-                                int s8 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 17);
+                                int s1 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 16);
+                                int s2 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 14);
+                                int s3 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 12);
+                                int s4 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 10);
+                                int s5 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 8);
+                                int s6 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 6);
+                                int s7 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 4);
+                                int s8 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                                 if (LC1.SelectedIndex == 0)
                                 {
                                     SS1.Content = s1.ToString();
@@ -356,40 +356,26 @@ namespace TalleRel.SubScene2
                     //读输出
                     else if (WaitFlag == "读输出")
                     {
-                        if (data[1] == 0x03 && data[2] == 0x0F)
+                        if (data[1] == 0x03 && data[2] == 0x10)
                         {
                             this.Dispatcher.Invoke(() =>
                             {
-                                int s1 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
-                                int s2 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 5);
-                                int s3 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 7);
-                                int s4 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 9);
-                                int s5 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 11);
-                                int s6 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 13);
-                                int s7 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 15);
-                                int s8 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 17);
-                                if (Radio1.IsChecked == false)
-                                {
-                                    out1.SetTextBox(s1.ToString());
-                                    out2.SetTextBox(s2.ToString());
-                                    out3.SetTextBox(s3.ToString());
-                                    out4.SetTextBox(s4.ToString());
-                                    out5.SetTextBox(s5.ToString());
-                                    out6.SetTextBox(s6.ToString());
-                                    out7.SetTextBox(s7.ToString());
-                                    out8.SetTextBox(s8.ToString());
-                                }
-                                else
-                                {
-                                    out1.SetTextBox((Convert.ToDecimal(s1) / 1000).ToString("0.0"));
-                                    out2.SetTextBox((Convert.ToDecimal(s2) / 1000).ToString("0.0"));
-                                    out3.SetTextBox((Convert.ToDecimal(s3) / 1000).ToString("0.0"));
-                                    out4.SetTextBox((Convert.ToDecimal(s4) / 1000).ToString("0.0"));
-                                    out5.SetTextBox((Convert.ToDecimal(s5) / 1000).ToString("0.0"));
-                                    out6.SetTextBox((Convert.ToDecimal(s6) / 1000).ToString("0.0"));
-                                    out7.SetTextBox((Convert.ToDecimal(s7) / 1000).ToString("0.0"));
-                                    out8.SetTextBox((Convert.ToDecimal(s8) / 1000).ToString("0.0"));
-                                }
+                                int s1 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 16);
+                                int s2 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 14);
+                                int s3 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 12);
+                                int s4 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 10);
+                                int s5 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 8);
+                                int s6 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 6);
+                                int s7 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 4);
+                                int s8 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
+                                out1.SetTextBox((Convert.ToDecimal(s1) / 1000).ToString("0.0"));
+                                out2.SetTextBox((Convert.ToDecimal(s2) / 1000).ToString("0.0"));
+                                out3.SetTextBox((Convert.ToDecimal(s3) / 1000).ToString("0.0"));
+                                out4.SetTextBox((Convert.ToDecimal(s4) / 1000).ToString("0.0"));
+                                out5.SetTextBox((Convert.ToDecimal(s5) / 1000).ToString("0.0"));
+                                out6.SetTextBox((Convert.ToDecimal(s6) / 1000).ToString("0.0"));
+                                out7.SetTextBox((Convert.ToDecimal(s7) / 1000).ToString("0.0"));
+                                out8.SetTextBox((Convert.ToDecimal(s8) / 1000).ToString("0.0"));
                             });
                         }
                         else
@@ -402,7 +388,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s1 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s1 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出1成功|" + s1.ToString();
                         }
                     }
@@ -411,7 +397,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s2 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s2 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出2成功|" + s2.ToString();
                         }
                     }
@@ -420,7 +406,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s3 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s3 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出3成功|" + s3.ToString();
                         }
                     }
@@ -429,7 +415,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s4 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s4 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出4成功|" + s4.ToString();
                         }
                     }
@@ -438,7 +424,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s5 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s5 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出5成功|" + s5.ToString();
                         }
                     }
@@ -447,7 +433,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s6 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s6 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出6成功|" + s6.ToString();
                         }
                     }
@@ -456,7 +442,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s7 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s7 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出7成功|" + s7.ToString();
                         }
                     }
@@ -465,7 +451,7 @@ namespace TalleRel.SubScene2
                     {
                         if (data[1] == 0x03 && data[2] == 0x02)
                         {
-                            int s8 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 3);
+                            int s8 = System.BitConverter.ToInt16(data.Reverse().ToArray(), 2);
                             WaitFlag = "读输出8成功|" + s8.ToString();
                         }
                     }
@@ -1267,7 +1253,7 @@ namespace TalleRel.SubScene2
                         if (res)
                         {
                             Common.sp1.cb = new SerialportHelper.CB(DataCallBack);
-                            RefreshInfo(0, "串口打开成功：" + comboBox1.Text + "," + (comboBox2.Items[i] as ComboBoxItem).Content?.ToString() + "," + (comboBox3.Items[n] as ComboBoxItem).Content?.ToString() + "," + (comboBox4.Items[j] as ComboBoxItem).Content?.ToString());
+                            RefreshInfo(0, "串口打开成功：" + comboBox1.Text + "," + (comboBox2.Items[i] as ComboBoxItem).Content?.ToString() + "," + (comboBox3.Items[n == 0 ? 0 : 3 - n] as ComboBoxItem).Content?.ToString() + "," + (comboBox4.Items[j] as ComboBoxItem).Content?.ToString());
                             await Task.Delay(50);
                             WaitFlag = "轮询查询";
                             string cmd = "FF 03 00 00 00 01";

@@ -707,7 +707,7 @@ namespace TalleRel.SubScene2 {
                         bool res = Common.sp1.Open();
                         if (res) {
                             Common.sp1.cb = DataCallBack;
-                            RefreshInfo(0, "串口打开成功：" + comboBox1.Text + "," + (comboBox2.Items[j] as ComboBoxItem).Content?.ToString() + "," + (comboBox3.Items[i] as ComboBoxItem).Content?.ToString() + "," + (comboBox4.Items[ii] as ComboBoxItem).Content?.ToString());
+                            RefreshInfo(0, "串口打开成功：" + comboBox1.Text + "," + (comboBox2.Items[j] as ComboBoxItem).Content?.ToString() + "," + (comboBox3.Items[i == 0 ? 0 : 3 - i] as ComboBoxItem).Content?.ToString() + "," + (comboBox4.Items[ii] as ComboBoxItem).Content?.ToString());
                             await Task.Delay(50);
                             WaitFlag = "轮询查询";
                             string cmd = "FF 03 00 00 00 01";
