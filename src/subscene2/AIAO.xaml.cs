@@ -1,6 +1,7 @@
 using TalleRel.UC;
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -68,9 +69,8 @@ namespace TalleRel.SubScene2
                 while (true)
                 {
                     System.Threading.Thread.Sleep(2);
-                    if (que1.Count > 0)
+                    if (que1.TryDequeue(out QueMode DeQue))
                     {
-                        QueMode DeQue = que1.Dequeue();
                         RefreshInfo(DeQue.type, DeQue.msg);
                     }
                 }
@@ -97,9 +97,9 @@ namespace TalleRel.SubScene2
                     InfoStr = "";
                     paragraph.Inlines.Add(rrun);
                     richTextBox1.ScrollToEnd();
-                    if (richTextBox1.Document.Blocks.Count > 5000)
+                    if (paragraph.Inlines.Count > 5000)
                     {
-                        richTextBox1.Document.Blocks.Clear();
+                        paragraph.Inlines.Clear();
                     }
                 }
             }
@@ -115,8 +115,8 @@ namespace TalleRel.SubScene2
         string InfoStr = "";
         int ModbusAddr = 1;
         string WaitFlag = "";
-        Queue<byte[]> que = new Queue<byte[]>();
-        Queue<QueMode> que1 = new Queue<QueMode>();
+        ConcurrentQueue<byte[]> que = new ConcurrentQueue<byte[]>();
+        ConcurrentQueue<QueMode> que1 = new ConcurrentQueue<QueMode>();
         object lockobj = new object();
         int xAddr = 0;
         int xPortIndex = -1;
@@ -125,9 +125,8 @@ namespace TalleRel.SubScene2
         //打印
         private void Quetimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            while (que.Count > 0)
+            while (que.TryDequeue(out byte[] data))
             {
-                byte[] data = que.Dequeue();
                 try
                 {
                     if (WaitFlag == "读数据")
@@ -1370,7 +1369,10 @@ namespace TalleRel.SubScene2
             Run rrun = new Run("");
             InfoStr = "";
             paragraph.Inlines.Add(rrun);
-            richTextBox1.Document.Blocks.Add(paragraph);
+            if (!richTextBox1.Document.Blocks.Contains(paragraph))
+            {
+                richTextBox1.Document.Blocks.Add(paragraph);
+            }
         }
 
         #region 自动刷新状态
@@ -1482,6 +1484,10 @@ namespace TalleRel.SubScene2
             string cmd = ModbusAddr.ToString("X2") + " 06 00 " + RamAddr + " 00 " + DoSwitch;
             cmd = Common.bucrc(cmd);
             WaitFlag = "设置DO";
+            if (Common.sp1 == null)
+            {
+                return;
+            }
             int ress = Common.sp1.Send(cmd, 2);
             {
                 if (ress > 0)

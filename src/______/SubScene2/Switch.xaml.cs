@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
@@ -75,8 +76,7 @@ namespace TalleRel.SubScene2 {
             Task Quetask = new Task(() => {
                 while (true) {
                     System.Threading.Thread.Sleep(2);
-                    if (que1.Count <= 0) continue;
-                    QueMode d = que1.Dequeue();
+                    if (!que1.TryDequeue(out QueMode d)) continue;
                     RefreshInfo(d.type, d.msg);
                 }
             });
@@ -111,8 +111,8 @@ namespace TalleRel.SubScene2 {
                     paragraph.Inlines.Add(run);
                     richTextBox1.ScrollToEnd();
 
-                    if (richTextBox1.Document.Blocks.Count > 5000) {
-                        richTextBox1.Document.Blocks.Clear();
+                    if (paragraph.Inlines.Count > 5000) {
+                        paragraph.Inlines.Clear();
                     }
                 }
             }
@@ -122,8 +122,8 @@ namespace TalleRel.SubScene2 {
 
         int ModbusAddr = 1;
         string WaitFlag = "";
-        Queue<byte[]> que = new Queue<byte[]>();
-        Queue<QueMode> que1 = new Queue<QueMode>();
+        ConcurrentQueue<byte[]> que = new ConcurrentQueue<byte[]>();
+        ConcurrentQueue<QueMode> que1 = new ConcurrentQueue<QueMode>();
         object lockobj = new object();
         int xAddr = 0;
         int xPortIndex = -1;
@@ -141,8 +141,7 @@ namespace TalleRel.SubScene2 {
         #region 方法
 
         private void Quetimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
-            while (que.Count > 0) {
-                byte[] data = que.Dequeue();
+            while (que.TryDequeue(out byte[] data)) {
                 try {
                     if (WaitFlag == "读数据") {
                         if (data[1] == 0x03 && data[2] == 0x04) {
@@ -794,7 +793,8 @@ namespace TalleRel.SubScene2 {
             System.Windows.Documents.Run run = new System.Windows.Documents.Run("");
             InfoStr = "";
             paragraph.Inlines.Add(run);
-            richTextBox1.Document.Blocks.Add(paragraph);
+            if (!richTextBox1.Document.Blocks.Contains(paragraph))
+                richTextBox1.Document.Blocks.Add(paragraph);
         }
         private async void CircleCheck_Click(object sender, RoutedEventArgs e) {
             if (CircleCheck.IsChecked == true) {

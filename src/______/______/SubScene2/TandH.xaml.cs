@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO.Ports;
 using System.Linq;
 using System.Timers;
@@ -35,9 +36,9 @@ namespace TalleRel.SubScene2
         int ModbusAddr = 1;
         String WaitFlag = "";
 
-        Queue<byte[]> que = new Queue<byte[]>();
+        ConcurrentQueue<byte[]> que = new ConcurrentQueue<byte[]>();
 
-        Queue<QueMode> que1 = new Queue<QueMode>();
+        ConcurrentQueue<QueMode> que1 = new ConcurrentQueue<QueMode>();
 
         private object lockobj = new object();
 
@@ -83,9 +84,8 @@ namespace TalleRel.SubScene2
                 while (true)
                 {
                     System.Threading.Thread.Sleep(2);
-                    if (que1.Count <= 0)
+                    if (!que1.TryDequeue(out QueMode mode))
                         continue;
-                    QueMode mode = que1.Dequeue();
                     RefreshInfo(mode.type, mode.msg);
                 }
             
@@ -119,7 +119,10 @@ namespace TalleRel.SubScene2
 
             InfoStr = "";
             paragraph.Inlines.Add(run);
-            richTextBox1.Document.Blocks.Add(paragraph);
+            if (!richTextBox1.Document.Blocks.Contains(paragraph))
+            {
+                richTextBox1.Document.Blocks.Add(paragraph);
+            }
         }
 
         private void TimerRefreshInfo_Tick(object sender, EventArgs e)
@@ -138,9 +141,9 @@ namespace TalleRel.SubScene2
 
                     richTextBox1.ScrollToEnd();
 
-                    if (richTextBox1.Document.Blocks.Count > 5000)
+                    if (paragraph.Inlines.Count > 5000)
                     {
-                        richTextBox1.Document.Blocks.Clear();
+                        paragraph.Inlines.Clear();
                     }
                 }
             }
@@ -153,9 +156,8 @@ namespace TalleRel.SubScene2
         private void Quetimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
 
-            while (que.Count > 0)
+            while (que.TryDequeue(out byte[] temp))
             {
-                var temp = que.Dequeue();
                 try {
                     if (WaitFlag == "读数据")
                     {

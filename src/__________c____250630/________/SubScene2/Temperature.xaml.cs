@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -29,8 +30,8 @@ namespace TalleRel.SubScene2
         string InfoStr = "";
         int ModbusAddr = 1;
         string WaitFlag = "";
-        Queue<byte[]> que = new Queue<byte[]>();
-        Queue<QueMode> que1 = new Queue<QueMode>();
+        ConcurrentQueue<byte[]> que = new ConcurrentQueue<byte[]>();
+        ConcurrentQueue<QueMode> que1 = new ConcurrentQueue<QueMode>();
         object lockobj = new object();
         int xAddr = 0;
         int xPortIndex = -1;
@@ -59,9 +60,8 @@ namespace TalleRel.SubScene2
                     while (true)
                     {
                         System.Threading.Thread.Sleep(2);
-                        if (que1.Count == 0)
+                        if (!que1.TryDequeue(out QueMode o))
                             continue;
-                        QueMode o = que1.Dequeue();
                         RefreshInfo(o.type, o.msg);
                     }
                 });
@@ -85,16 +85,15 @@ namespace TalleRel.SubScene2
                     InfoStr = "";
                     paragraph.Inlines.Add(r);
                     this.richTextBox1.ScrollToEnd();
-                    if (richTextBox1.Document.Blocks.Count > 5000)
-                        richTextBox1.Document.Blocks.Clear();
+                    if (paragraph.Inlines.Count > 5000)
+                        paragraph.Inlines.Clear();
                 }
             }
         }
         private void Quetimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            while (que.Count > 0)
+            while (que.TryDequeue(out byte[] o))
             {
-                var o = que.Dequeue();
                 try
                 {
                     if (WaitFlag == "读数据")
@@ -664,7 +663,8 @@ namespace TalleRel.SubScene2
             Run r = new Run("");
             InfoStr = "";
             paragraph.Inlines.Add(r);
-            this.richTextBox1.Document.Blocks.Add(paragraph);
+            if (!this.richTextBox1.Document.Blocks.Contains(paragraph))
+                this.richTextBox1.Document.Blocks.Add(paragraph);
         }
 
         private async void 重启Click(object sender, MouseButtonEventArgs e)
