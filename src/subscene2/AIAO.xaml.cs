@@ -119,7 +119,7 @@ namespace TalleRel.SubScene2
         ConcurrentQueue<QueMode> que1 = new ConcurrentQueue<QueMode>();
         object lockobj = new object();
         int xAddr = 0;
-        int xPortIndex = -1;
+        int xBaudRateIndex = -1;
         int xParityIndex = -1;
         Paragraph paragraph = new Paragraph();
         //打印
@@ -162,13 +162,13 @@ namespace TalleRel.SubScene2
                             int Addr = Convert.ToInt32(AddrStr.Replace(" ", ""), 16);
                             //设置
                             string strbin = Convert.ToString(data[6], 2).PadLeft(8, '0');
-                            //端口
-                            int port = getPort(strbin.Substring(4, 4));
+                            //波特率
+                            int baudRate = getBaudRate(strbin.Substring(4, 4));
                             float stop = getStop(strbin.Substring(0, 2));
                             string parity = getParity(strbin.Substring(2, 2));
                             this.Dispatcher.Invoke(() =>
                             {
-                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + port.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
+                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + baudRate.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
                                 tipsBorder1.Visibility = Visibility.Visible;
                             });
                         }
@@ -183,14 +183,14 @@ namespace TalleRel.SubScene2
                             int Addr = Convert.ToInt32(AddrStr.Replace(" ", ""), 16);
                             //设置
                             string strbin = Convert.ToString(data[6], 2).PadLeft(8, '0');
-                            //端口
-                            int port = getPort(strbin.Substring(4, 4));
+                            //波特率
+                            int baudRate = getBaudRate(strbin.Substring(4, 4));
                             float stop = getStop(strbin.Substring(0, 2));
                             string parity = getParity(strbin.Substring(2, 2));
 
                             this.Dispatcher.Invoke(() =>
                             {
-                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + port.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
+                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + baudRate.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
                                 tipsBorder1.Visibility = Visibility.Visible;
                             });
                             WaitFlag = "读串口信息1成功";
@@ -660,78 +660,78 @@ namespace TalleRel.SubScene2
         }
 
         #region 串口通信参数
-        private int getPort(string index)
+        private int getBaudRate(string index)
         {
-            int port = 9600;
+            int baudRate = 9600;
             switch (index)
             {
                 case "0000":
-                    port = 1200;
+                    baudRate = 1200;
                     break;
                 case "0001":
-                    port = 2400;
+                    baudRate = 2400;
                     break;
                 case "0010":
-                    port = 4800;
+                    baudRate = 4800;
                     break;
                 case "0011":
-                    port = 9600;
+                    baudRate = 9600;
                     break;
                 case "0100":
-                    port = 19200;
+                    baudRate = 19200;
                     break;
                 case "0101":
-                    port = 38400;
+                    baudRate = 38400;
                     break;
                 case "0110":
-                    port = 57600;
+                    baudRate = 57600;
                     break;
                 case "0111":
-                    port = 115200;
+                    baudRate = 115200;
                     break;
                 default:
-                    port = 115200;
+                    baudRate = 115200;
                     break;
             }
-            return port;
+            return baudRate;
         }
 
-        private string setPort3(int index)
+        private string setBaudRate(int index)
         {
-            string port = "0011";
+            string baudRate = "0011";
             if (index == 0)
             {
-                port = "0000";
+                baudRate = "0000";
             }
             else if (index == 1)
             {
-                port = "0001";
+                baudRate = "0001";
             }
             else if (index == 2)
             {
-                port = "0010";
+                baudRate = "0010";
             }
             else if (index == 3)
             {
-                port = "0011";
+                baudRate = "0011";
             }
             else if (index == 4)
             {
-                port = "0100";
+                baudRate = "0100";
             }
             else if (index == 5)
             {
-                port = "0101";
+                baudRate = "0101";
             }
             else if (index == 6)
             {
-                port = "0110";
+                baudRate = "0110";
             }
             else if (index == 7)
             {
-                port = "0111";
+                baudRate = "0111";
             }
-            return port;
+            return baudRate;
         }
 
 
@@ -754,7 +754,7 @@ namespace TalleRel.SubScene2
             return stop;
         }
 
-        private string setStop1(int index)
+        private string setStop(int index)
         {
             string stop = "00";
             if (index == 0)
@@ -791,7 +791,7 @@ namespace TalleRel.SubScene2
             return parity;
         }
 
-        private string setParity2(int index)
+        private string setParity(int index)
         {
             string parity = "00";
             if (index == 0)
@@ -935,10 +935,10 @@ namespace TalleRel.SubScene2
             }
             string cmd = ModbusAddr.ToString("X2") + " 10 00 00 00 02 04 ";
             string addr = "00 " + Convert.ToInt32(numericUpDown1.Text.Trim()).ToString("X2");
-            string port = setStop1(comboBox5.SelectedIndex) + setParity2(comboBox6.SelectedIndex) + setPort3(comboBox7.SelectedIndex);
-            port = Convert.ToInt32(port, 2).ToString("X2");
-            port = "00 " + port;
-            cmd = cmd + addr + " " + port;
+            string setting = setStop(comboBox5.SelectedIndex) + setParity(comboBox6.SelectedIndex) + setBaudRate(comboBox7.SelectedIndex);
+            setting = Convert.ToInt32(setting, 2).ToString("X2");
+            setting = "00 " + setting;
+            cmd = cmd + addr + " " + setting;
             cmd = Common.bucrc(cmd);
             WaitFlag = "设置串口信息";
             lbtips.Visibility = Visibility.Visible;

@@ -126,7 +126,7 @@ namespace TalleRel.SubScene2 {
         ConcurrentQueue<QueMode> que1 = new ConcurrentQueue<QueMode>();
         object lockobj = new object();
         int xAddr = 0;
-        int xPortIndex = -1;
+        int xBaudRateIndex = -1;
         int xParityIndex = -1;
         System.Windows.Documents.Paragraph paragraph = new System.Windows.Documents.Paragraph();
         bool StopSearch = false;
@@ -160,11 +160,11 @@ namespace TalleRel.SubScene2 {
                             string sAddr = Common.ByteToHex(new byte[] { data[3], data[4] });
                             int Addr = Convert.ToInt32(sAddr.Replace(" ", ""), 16);
                             string tmp = Convert.ToString(data[6], 2).PadLeft(8, '0');
-                            int port = getPort(tmp.Substring(4, 4));
+                            int baudRate = getBaudRate(tmp.Substring(4, 4));
                             float stop = getStop(tmp.Substring(0, 2));
                             string parity = getParity(tmp.Substring(2, 2));
                             Dispatcher.Invoke(new Action(() => {
-                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + port.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
+                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + baudRate.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
                                 tipsBorder1.Visibility = Visibility.Visible;
                             }));
                         }
@@ -173,11 +173,11 @@ namespace TalleRel.SubScene2 {
                             string sAddr = Common.ByteToHex(new byte[] { data[3], data[4] });
                             int Addr = Convert.ToInt32(sAddr.Replace(" ", ""), 16);
                             string tmp = Convert.ToString(data[6], 2).PadLeft(8, '0');
-                            int port = getPort(tmp.Substring(4, 4));
+                            int baudRate = getBaudRate(tmp.Substring(4, 4));
                             float stop = getStop(tmp.Substring(0, 2));
                             string parity = getParity(tmp.Substring(2, 2));
                             Dispatcher.Invoke(new Action(() => {
-                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + port.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
+                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + baudRate.ToString() + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
                                 tipsBorder1.Visibility = Visibility.Visible;
                             }));
                             WaitFlag = "读串口信息1成功";
@@ -300,59 +300,59 @@ namespace TalleRel.SubScene2 {
                 }
             }
         }
-        private int getPort(string index) {
-            int SerialPort = 9600;
+        private int getBaudRate(string index) {
+            int BaudRate = 9600;
             switch (index) {
                 case "0000":
-                    SerialPort = (1200);
+                    BaudRate = 1200;
                     break;
                 case "0001":
-                    SerialPort = (2400);
+                    BaudRate = 2400;
                     break;
                 case "0010":
-                    SerialPort = (4800);
+                    BaudRate = 4800;
                     break;
                 case "0011":
-                    SerialPort = (9600);
+                    BaudRate = 9600;
                     break;
                 case "0100":
-                    SerialPort = (19200);
+                    BaudRate = 19200;
                     break;
                 case "0101":
-                    SerialPort = (38400);
+                    BaudRate = 38400;
                     break;
                 case "0110":
-                    SerialPort = (57600);
+                    BaudRate = 57600;
                     break;
                 case "0111":
-                    SerialPort = (115200);
+                    BaudRate = 115200;
                     break;
                 default:
-                    SerialPort = (115200);
+                    BaudRate = 115200;
                     break;
             }
-            return SerialPort;
+            return BaudRate;
         }
-        private string setPort3(int index) {
-            string SerialPort = "0011";
+        private string setBaudRate(int index) {
+            string BaudRate = "0011";
             if (index == 0) {
-                SerialPort = "0000";
+                BaudRate = "0000";
             } else if (index == 1) {
-                SerialPort = "0001";
+                BaudRate = "0001";
             } else if (index == 2) {
-                SerialPort = "0010";
+                BaudRate = "0010";
             } else if (index == 3) {
-                SerialPort = "0011";
+                BaudRate = "0011";
             } else if (index == 4) {
-                SerialPort = "0100";
+                BaudRate = "0100";
             } else if (index == 5) {
-                SerialPort = "0101";
+                BaudRate = "0101";
             } else if (index == 6) {
-                SerialPort = "0110";
+                BaudRate = "0110";
             } else if (index == 7) {
-                SerialPort = "0111";
+                BaudRate = "0111";
             }
-            return SerialPort;
+            return BaudRate;
         }
         private float getStop(string index) {
             float StopBits = 1;
@@ -365,14 +365,14 @@ namespace TalleRel.SubScene2 {
             }
             return StopBits;
         }
-        private string setStop1(int index) {
+        private string setStop(int index) {
             string StopBits = "00";
             if (index == 0) {
-                StopBits = ("00");
+                StopBits = "00";
             } else if (index == 1) {
-                StopBits = ("10");
+                StopBits = "10";
             } else if (index == 2) {
-                StopBits = ("01");
+                StopBits = "01";
             }
             return StopBits;
         }
@@ -387,7 +387,7 @@ namespace TalleRel.SubScene2 {
             }
             return ParityCheck;
         }
-        private string setParity2(int index) {
+        private string setParity(int index) {
             string ParityCheck = "00";
             if (index == 0) {
                 ParityCheck = "00";
@@ -479,7 +479,7 @@ namespace TalleRel.SubScene2 {
 
             string dz = "00 " + Convert.ToInt32(numericUpDown1.Text.Trim()).ToString("X2");
 
-            string tmp = setStop1(comboBox5.SelectedIndex) + setParity2(comboBox6.SelectedIndex) + setPort3(comboBox7.SelectedIndex);
+            string tmp = setStop(comboBox5.SelectedIndex) + setParity(comboBox6.SelectedIndex) + setBaudRate(comboBox7.SelectedIndex);
             tmp = Convert.ToInt32(tmp, 2).ToString("X2");
             tmp = "00 " + tmp;
 

@@ -80,7 +80,7 @@ namespace TalleRel.SubScene2
             Quetimer.Elapsed += Quetimer_Elapsed;
             Quetimer.Start();
 
-            Task tk1 = new Task(() => {
+            Task Quetask = new Task(() => {
                 while (true)
                 {
                     System.Threading.Thread.Sleep(2);
@@ -90,7 +90,7 @@ namespace TalleRel.SubScene2
                 }
             
             });
-            tk1.Start();
+            Quetask.Start();
 
             // 初始化Timer以及定时事件ThreadTimer_Tick
             ThreadTimer = new System.Timers.Timer();
@@ -188,19 +188,16 @@ namespace TalleRel.SubScene2
                         //通信参数配置
                         if (temp[1] == 0x03 && temp[2] == 0x06)
                         {
-                            byte bAddr = temp[4];
-                            int Addr = Convert.ToInt32(bAddr);
-                            byte bPortIndex = temp[6];
-                            byte bParityIndex = temp[8];
-                            int PortIndex = Convert.ToInt32(bPortIndex);
-                            int ParityIndex = Convert.ToInt32(bParityIndex);
+                            int Addr = temp[4];
+                            int BaudRateIndex = temp[6];
+                            int ParityIndex = temp[8];
                             this.Dispatcher.Invoke(async () => {
                                 //更新页面UI
                                 try
                                 {
                                     numericUpDown1.Text = Addr.ToString();
                                     comboBox6.SelectedIndex = ParityIndex;
-                                    comboBox7.SelectedIndex = PortIndex;
+                                    comboBox7.SelectedIndex = BaudRateIndex;
 
                                     lbtips.Visibility = Visibility.Visible;
                                     lbtips.Content = "配置读取成功";
@@ -232,12 +229,9 @@ namespace TalleRel.SubScene2
                         //通信参数配置
                         if (temp[1] == 0x03 && temp[2] == 0x06)
                         {
-                            byte bAddr = temp[4];
-                            xAddr = Convert.ToInt32(bAddr);
-                            byte bPortIndex = temp[6];
-                            byte bParityIndex = temp[8];
-                            xPortIndex = Convert.ToInt32(bPortIndex);
-                            xParityIndex = Convert.ToInt32(bParityIndex);
+                            xAddr = temp[4];
+                            xBaudRateIndex = temp[6];
+                            xParityIndex = temp[8];
 
                             WaitFlag = "读串口信息1成功";
                         }
@@ -307,13 +301,13 @@ namespace TalleRel.SubScene2
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             WaitFlag = "连续读数据";
-            if (卡轨式温湿度上位机.Common.sp1 == null || 卡轨式温湿度上位机.Common.sp1.sp == null || 卡轨式温湿度上位机.Common.sp1.sp.IsOpen == false)
+            if (Common.sp1 == null || Common.sp1.sp == null || Common.sp1.sp.IsOpen == false)
             {
                 return;
             }
             que1.Enqueue(new QueMode() { type=1, msg = ThreadCmd });
 
-            卡轨式温湿度上位机.Common.sp1.Send(ThreadCmd, 2);
+            Common.sp1.Send(ThreadCmd, 2);
         }
 
         private void textBox1_TextChanged(object sender, TextChangedEventArgs e)
@@ -368,7 +362,7 @@ namespace TalleRel.SubScene2
                 bool res = Common.sp1.Open();
                 if (res)
                 {
-                    Common.sp1.cb = new SerialportHelper.CB(DataCallBack);
+                    Common.sp1.cb = DataCallBack;
                     RefreshInfo(0, "串口打开成功");
                     button2.Content = "关闭串口";
                 }
@@ -551,7 +545,7 @@ namespace TalleRel.SubScene2
             }
             for (int i = 0; i < 3; i++)
             {
-                for (int j = 0; j < 5; j++)
+                for (int j = 0; j < comboBox2.Items.Count; j++)
                 {
                     if (Common.sp1 != null)
                     {
@@ -562,7 +556,7 @@ namespace TalleRel.SubScene2
                     bool res = Common.sp1.Open();
                     if (res)
                     {
-                        Common.sp1.cb = new SerialportHelper.CB(DataCallBack);
+                        Common.sp1.cb = DataCallBack;
                         RefreshInfo(0, "串口打开成功：" + comboBox1.Text + "," + (comboBox2.Items[j] as ComboBoxItem).Content + "," + (comboBox3.Items[i] as ComboBoxItem).Content + ",1");
 
                         await Task.Delay(200);
@@ -621,7 +615,7 @@ namespace TalleRel.SubScene2
                                 if (WaitFlag == "读串口信息1成功")
                                 {
                                     tipsBorder1.Visibility = Visibility.Visible;
-                                    textBlock1.Text = "设备查询成功\n\n设备地址：" + xAddr.ToString() + " (十进制)\n波特率：" + (comboBox2.Items[xPortIndex] as ComboBoxItem).Content + "\n奇偶校验：" + (comboBox3.Items[xParityIndex] as ComboBoxItem).Content;
+                                    textBlock1.Text = "设备查询成功\n\n设备地址：" + xAddr.ToString() + " (十进制)\n波特率：" + (comboBox2.Items[xBaudRateIndex] as ComboBoxItem).Content + "\n奇偶校验：" + (comboBox3.Items[xParityIndex] as ComboBoxItem).Content;
                                     button4.Content = "查找设备";
                                     return;
                                 }
@@ -646,7 +640,7 @@ namespace TalleRel.SubScene2
             button4.Content = "查找设备";
         }
 
-        int xAddr = 0, xPortIndex = -1, xParityIndex = -1;
+        int xAddr = 0, xBaudRateIndex = -1, xParityIndex = -1;
 
         private  void button3_Click(object sender, RoutedEventArgs e)
         {
@@ -685,14 +679,14 @@ namespace TalleRel.SubScene2
                 //01 10(功能码) 00 0C(起始寄存器) 00 03(寄存器数量) 06(数据字节数)地址 波特率 校验位
                 String cmd = ModbusAddr.ToString("X2") + " 10 00 0C 00 03 06 ";
 
-                String paddr = "00 " + (Convert.ToInt32(numericUpDown1.Text.Trim())).ToString("X2");
+                String paddr = "00 " + Convert.ToInt32(numericUpDown1.Text.Trim()).ToString("X2");
                 //38400 ->   9600  19200  38400  57600  115200 
                 //0 ->  1  2  3  4  5
-                String pPortIndex = "00 " + (comboBox7.SelectedIndex).ToString("X2");
+                String pBaudRateIndex = "00 " + comboBox7.SelectedIndex.ToString("X2");
                 //校验位    None                    奇                偶
                 //0            1                           2                  3
-                String pParityIndex = "00 " + (comboBox6.SelectedIndex).ToString("X2");
-                cmd += paddr + " " + pPortIndex + " " + pParityIndex;
+                String pParityIndex = "00 " + comboBox6.SelectedIndex.ToString("X2");
+                cmd += paddr + " " + pBaudRateIndex + " " + pParityIndex;
 
                 cmd = Common.bucrc(cmd);
                 WaitFlag = "设置串口信息";

@@ -34,7 +34,7 @@ namespace TalleRel.SubScene2
         ConcurrentQueue<QueMode> que1 = new ConcurrentQueue<QueMode>();
         object lockobj = new object();
         int xAddr = 0;
-        int xPortIndex = -1;
+        int xBaudRateIndex = -1;
         int xParityIndex = -1;
         Paragraph paragraph = new Paragraph();
         public Temperature()
@@ -125,14 +125,14 @@ namespace TalleRel.SubScene2
                             string txts = Common.ByteToHex(new byte[] { o[3], o[4] });
                             int Addr = Convert.ToInt32(txts.Replace(" ", ""), 16);
                             string txtp = Common.ByteToHex(new byte[] { o[5], o[6] });
-                            int port = getPort(Convert.ToInt32(txtp.Replace(" ", ""), 16));
+                            int baudRate = getBaudRate(Convert.ToInt32(txtp.Replace(" ", ""), 16));
                             string txtst = Common.ByteToHex(new byte[] { o[7], o[8] });
                             float stop = getStop(Convert.ToInt32(txtst.Replace(" ", ""), 16));
                             string txtpar = Common.ByteToHex(new byte[] { o[9], o[10] });
                             string parity = getParity(Convert.ToInt32(txtpar.Replace(" ", ""), 16));
                             this.Dispatcher.Invoke(new Action(() =>
                             {
-                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + port.ToString()
+                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + baudRate.ToString()
                                 + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
                                 tipsBorder1.Visibility = Visibility.Visible;
                             }));
@@ -145,14 +145,14 @@ namespace TalleRel.SubScene2
                             string txts = Common.ByteToHex(new byte[] { o[3], o[4] });
                             int Addr = Convert.ToInt32(txts.Replace(" ", ""), 16);
                             string txtp = Common.ByteToHex(new byte[] { o[5], o[6] });
-                            int port = getPort(Convert.ToInt32(txtp.Replace(" ", ""), 16));
+                            int baudRate = getBaudRate(Convert.ToInt32(txtp.Replace(" ", ""), 16));
                             string txtst = Common.ByteToHex(new byte[] { o[7], o[8] });
                             float stop = getStop(Convert.ToInt32(txtst.Replace(" ", ""), 16));
                             string txtpar = Common.ByteToHex(new byte[] { o[9], o[10] });
                             string parity = getParity(Convert.ToInt32(txtpar.Replace(" ", ""), 16));
                             this.Dispatcher.Invoke(new Action(() =>
                             {
-                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + port.ToString()
+                                textBlock1.Text = "读取成功\n地址：" + Addr.ToString() + "\n波特率：" + baudRate.ToString()
                                 + "\n停止位：" + stop.ToString() + "\n校验位：" + parity;
                                 tipsBorder1.Visibility = Visibility.Visible;
                             }));
@@ -365,46 +365,46 @@ namespace TalleRel.SubScene2
                 { }
             }
         }
-        private int getPort(int index)
+        private int getBaudRate(int index)
         {
-            int port = 9600;
+            int baudRate = 9600;
             switch (index)
             {
                 case 0:
-                    port = 1200;
+                    baudRate = 1200;
                     break;
                 case 1:
-                    port = 2400;
+                    baudRate = 2400;
                     break;
                 case 2:
-                    port = 4800;
+                    baudRate = 4800;
                     break;
                 case 3:
-                    port = 9600;
+                    baudRate = 9600;
                     break;
                 case 4:
-                    port = 19200;
+                    baudRate = 19200;
                     break;
                 case 5:
-                    port = 38400;
+                    baudRate = 38400;
                     break;
                 case 6:
-                    port = 57600;
+                    baudRate = 57600;
                     break;
                 case 7:
-                    port = 115200;
+                    baudRate = 115200;
                     break;
                 case 8:
-                    port = 230400;
+                    baudRate = 230400;
                     break;
                 case 9:
-                    port = 460800;
+                    baudRate = 460800;
                     break;
                 case 10:
-                    port = 512000;
+                    baudRate = 512000;
                     break;
             }
-            return port;
+            return baudRate;
         }
         private float getStop(int index)
         {
@@ -419,14 +419,14 @@ namespace TalleRel.SubScene2
         }
         private string getParity(int index)
         {
-            string stop = "无校验";
+            string parity = "无校验";
             if (index == 0 || index == 4)
-                stop = "无校验";
+                parity = "无校验";
             else if (index == 1)
-                stop = "Even";
+                parity = "Even";
             else if (index == 2)
-                stop = "Odd";
-            return stop;
+                parity = "Odd";
+            return parity;
         }
 
         private void button6_Click(object sender, RoutedEventArgs e)

@@ -12,15 +12,15 @@ namespace 卡轨式温湿度上位机
         public delegate void CB(byte[] data);  //数据回调函数
         public CB cb;
 
-        public SerialportHelper(string com, int port = 1200)
+        public SerialportHelper(string com, int baudRate = 1200)
         {
-            sp = new System.IO.Ports.SerialPort(com, port, System.IO.Ports.Parity.Odd, 8, System.IO.Ports.StopBits.One);
+            sp = new System.IO.Ports.SerialPort(com, baudRate, System.IO.Ports.Parity.Odd, 8, System.IO.Ports.StopBits.One);
             sp.ReadBufferSize = 1024 * 1024 * 2; //设置缓冲区大小
             sp.DataReceived += Sp_DataReceived1;
         }
-        public SerialportHelper(string com, int port, int ParityIndex, int StopIndex)
+        public SerialportHelper(string com, int baudRate, int ParityIndex, int StopIndex)
         {
-            sp = new System.IO.Ports.SerialPort(com, port, (System.IO.Ports.Parity)ParityIndex, 8, ConvertToStopBits(StopIndex));
+            sp = new System.IO.Ports.SerialPort(com, baudRate, (System.IO.Ports.Parity)ParityIndex, 8, ConvertToStopBits(StopIndex));
             sp.ReadBufferSize = 1024 * 64; //设置缓冲区大小
             sp.DataReceived += Sp_DataReceived1;
         }
