@@ -1076,7 +1076,7 @@ namespace TalleRel.SubScene2
         #region tips
         private void imagetips1_MouseEnter(object sender, MouseEventArgs e)
         {
-            Point ptPosition = GetRelativePosition(imagetips1, TemperatureGrid);
+            Point ptPosition = GetRelativePosition(imagetips1, AIAOGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;
@@ -1090,7 +1090,7 @@ namespace TalleRel.SubScene2
         }
         private void imagetips2_MouseEnter(object sender, MouseEventArgs e)
         {
-            Point ptPosition = GetRelativePosition(imagetips2, TemperatureGrid);
+            Point ptPosition = GetRelativePosition(imagetips2, AIAOGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;
@@ -1105,7 +1105,7 @@ namespace TalleRel.SubScene2
 
         private void imagetips3_MouseEnter(object sender, MouseEventArgs e)
         {
-            Point ptPosition = GetRelativePosition(imagetips3, TemperatureGrid);
+            Point ptPosition = GetRelativePosition(imagetips3, AIAOGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;
@@ -1118,7 +1118,7 @@ namespace TalleRel.SubScene2
         }
         private void imagetips4_MouseEnter(object sender, MouseEventArgs e)
         {
-            Point ptPosition = GetRelativePosition(imagetips4, TemperatureGrid);
+            Point ptPosition = GetRelativePosition(imagetips4, AIAOGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;

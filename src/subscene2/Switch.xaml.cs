@@ -579,7 +579,7 @@ namespace TalleRel.SubScene2 {
         }
 
         private void imagetips1_MouseEnter(object sender, MouseEventArgs e) {
-            Point p = GetRelativePosition(imagetips1, TemperatureGrid);
+            Point p = GetRelativePosition(imagetips1, SwitchGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;
@@ -592,7 +592,7 @@ namespace TalleRel.SubScene2 {
         }
 
         private void imagetips2_MouseEnter(object sender, MouseEventArgs e) {
-            Point p = GetRelativePosition(imagetips2, TemperatureGrid);
+            Point p = GetRelativePosition(imagetips2, SwitchGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;
@@ -605,7 +605,7 @@ namespace TalleRel.SubScene2 {
         }
 
         private void imagetips3_MouseEnter(object sender, MouseEventArgs e) {
-            Point p = GetRelativePosition(imagetips3, TemperatureGrid);
+            Point p = GetRelativePosition(imagetips3, SwitchGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;
@@ -618,7 +618,7 @@ namespace TalleRel.SubScene2 {
         }
 
         private void imagetips4_MouseEnter(object sender, MouseEventArgs e) {
-            Point p = GetRelativePosition(imagetips4, TemperatureGrid);
+            Point p = GetRelativePosition(imagetips4, SwitchGrid);
             tipsBorder.Visibility = Visibility.Visible;
             tipsBorder.Height = 130;
             tipsBorder.Width = 330;
