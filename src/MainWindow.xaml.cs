@@ -277,7 +277,7 @@ namespace TalleRel
                 processStartInfo.UseShellExecute = false; // 不使用操作系统的 shell 启动进程
                 processStartInfo.CreateNoWindow = true; // 不显示窗口
 
-                System.Diagnostics.Process process = System.Diagnostics.Process.Start(processStartInfo);
+                System.Diagnostics.Process.Start(processStartInfo);
                 this.Close();
             }
             catch { }

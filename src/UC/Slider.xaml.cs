@@ -45,7 +45,7 @@ namespace TalleRel.UC
             text = text.Trim().Split(' ')[0];
             try
             {
-                decimal de = Convert.ToDecimal(text);
+                Convert.ToDecimal(text);
             }
             catch
             {

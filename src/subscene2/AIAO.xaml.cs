@@ -42,26 +42,26 @@ namespace TalleRel.SubScene2
             out6.Init("AO_6", 0, 10, "V");
             out7.Init("AO_7", 0, 10, "V");
             out8.Init("AO_8", 0, 10, "V");
-            out1.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out2.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out3.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out4.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out5.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out6.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out7.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out8.onReadUp = new TalleRel.UC.Slider.ReadUp(onReadUp);
-            out1.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
-            out2.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
-            out3.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
-            out4.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
-            out5.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
-            out6.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
-            out7.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
-            out8.onSetUp = new TalleRel.UC.Slider.SetUp(onSetUp);
+            out1.onReadUp = onReadUp;
+            out2.onReadUp = onReadUp;
+            out3.onReadUp = onReadUp;
+            out4.onReadUp = onReadUp;
+            out5.onReadUp = onReadUp;
+            out6.onReadUp = onReadUp;
+            out7.onReadUp = onReadUp;
+            out8.onReadUp = onReadUp;
+            out1.onSetUp = onSetUp;
+            out2.onSetUp = onSetUp;
+            out3.onSetUp = onSetUp;
+            out4.onSetUp = onSetUp;
+            out5.onSetUp = onSetUp;
+            out6.onSetUp = onSetUp;
+            out7.onSetUp = onSetUp;
+            out8.onSetUp = onSetUp;
             //缓冲区的数据读取
             System.Timers.Timer Quetimer = new System.Timers.Timer();
             Quetimer.Interval = 10;
-            Quetimer.Elapsed += new System.Timers.ElapsedEventHandler(Quetimer_Elapsed);
+            Quetimer.Elapsed += Quetimer_Elapsed;
             Quetimer.Start();
             //打印
             Task PrintTask = new Task(() =>
@@ -79,7 +79,7 @@ namespace TalleRel.SubScene2
             //界面刷新
             TimerRefreshInfo = new System.Windows.Threading.DispatcherTimer();
             TimerRefreshInfo.Interval = TimeSpan.FromMilliseconds(100);
-            TimerRefreshInfo.Tick += new EventHandler(TimerRefreshInfo_Tick);
+            TimerRefreshInfo.Tick += TimerRefreshInfo_Tick;
             TimerRefreshInfo.IsEnabled = true;
             if (richTextBox1.Document == null)
             {
@@ -93,9 +93,9 @@ namespace TalleRel.SubScene2
             {
                 if (InfoStr != "")
                 {
-                    Run rrun = new Run(InfoStr);
+                    Run run = new Run(InfoStr);
                     InfoStr = "";
-                    paragraph.Inlines.Add(rrun);
+                    paragraph.Inlines.Add(run);
                     richTextBox1.ScrollToEnd();
                     if (paragraph.Inlines.Count > 5000)
                     {
@@ -907,8 +907,8 @@ namespace TalleRel.SubScene2
             //地址
             try
             {
-                int ttest = Convert.ToInt32(numericUpDown1.Text.Trim());
-                if (ttest < 1 || ttest > 247)
+                int nAddr = Convert.ToInt32(numericUpDown1.Text.Trim());
+                if (nAddr < 1 || nAddr > 247)
                 {
                     System.Windows.MessageBox.Show("设备地址从1到247");
                     return;
@@ -1065,7 +1065,7 @@ namespace TalleRel.SubScene2
         {
             try
             {
-                int t = Convert.ToInt32(textBox1.Text);
+                Convert.ToInt32(textBox1.Text);
             }
             catch
             {
@@ -1142,8 +1142,7 @@ namespace TalleRel.SubScene2
             try
             {
                 GeneralTransform transform = element.TransformToAncestor(ancestor);
-                Point relativePoint = transform.Transform(new Point(0, 0));
-                return relativePoint;
+                return transform.Transform(new Point(0, 0));
             }
             catch (InvalidOperationException ex)
             {
@@ -1196,7 +1195,7 @@ namespace TalleRel.SubScene2
                 if (res)
                 {
                     //接收数据协议解析
-                    Common.sp1.cb = new SerialportHelper.CB(DataCallBack);
+                    Common.sp1.cb = DataCallBack;
                     RefreshInfo(0, "串口打开成功");
                     button2.Content = "关闭串口";
                 }
@@ -1251,7 +1250,7 @@ namespace TalleRel.SubScene2
                         bool res = Common.sp1.Open();
                         if (res)
                         {
-                            Common.sp1.cb = new SerialportHelper.CB(DataCallBack);
+                            Common.sp1.cb = DataCallBack;
                             RefreshInfo(0, "串口打开成功：" + comboBox1.Text + "," + (comboBox2.Items[i] as ComboBoxItem).Content?.ToString() + "," + (comboBox3.Items[n == 0 ? 0 : 3 - n] as ComboBoxItem).Content?.ToString() + "," + (comboBox4.Items[j] as ComboBoxItem).Content?.ToString());
                             await Task.Delay(50);
                             WaitFlag = "轮询查询";
@@ -1350,9 +1349,9 @@ namespace TalleRel.SubScene2
                 {
                     string msg = Common.ByteToHex(data);
                     byteTemp = (byteTemp + " " + msg).Trim();
-                    byte[] data2 = Common.HextoByte(byteTemp);
+                    byte[] packet = Common.HextoByte(byteTemp);
                     que1.Enqueue(new QueMode { type = 2, msg = byteTemp });
-                    que.Enqueue(data2);
+                    que.Enqueue(packet);
                     byteTemp = "";
                 }
             }
@@ -1366,9 +1365,9 @@ namespace TalleRel.SubScene2
         {
             paragraph.Margin = new Thickness(0);
             paragraph.LineHeight = 25;
-            Run rrun = new Run("");
+            Run run = new Run("");
             InfoStr = "";
-            paragraph.Inlines.Add(rrun);
+            paragraph.Inlines.Add(run);
             if (!richTextBox1.Document.Blocks.Contains(paragraph))
             {
                 richTextBox1.Document.Blocks.Add(paragraph);

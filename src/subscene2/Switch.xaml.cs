@@ -197,8 +197,8 @@ namespace TalleRel.SubScene2 {
                         if (data[1] == 0x03 && data[2] == 32) {
                             List<string> Temps = new List<string>();
                             for (int j = 0; j < 8; j++) {
-                                string tb1 = Common.HexToFloat(Common.ByteToHex(new byte[] { data[3 + j * 4], data[4 + j * 4], data[5 + j * 4], data[6 + j * 4] })).ToString("0.000");
-                                Temps.Add(tb1);
+                                string temperature = Common.HexToFloat(Common.ByteToHex(new byte[] { data[3 + j * 4], data[4 + j * 4], data[5 + j * 4], data[6 + j * 4] })).ToString("0.000");
+                                Temps.Add(temperature);
                             }
                             Dispatcher.Invoke(new Action(() => {
                             }));
@@ -211,13 +211,13 @@ namespace TalleRel.SubScene2 {
                         if (data[1] == 0x03 && data[2] == 0x10) {
                             List<string> jzs = new List<string>();
                             for (int j = 0; j < 8; j++) {
-                                string x = Common.ByteToHex(new byte[] { data[3 + j * 2], data[4 + j * 2] });
+                                string hex = Common.ByteToHex(new byte[] { data[3 + j * 2], data[4 + j * 2] });
                                 string sign = "";
-                                if (x.Substring(0, 1) == "8") {
+                                if (hex.Substring(0, 1) == "8") {
                                     sign = "-";
                                 }
-                                float k = Convert.ToInt32(("0" + x.Substring(1)).Replace(" ", ""), 16) / 10.0f;
-                                jzs.Add(sign + k.ToString());
+                                float value = Convert.ToInt32(("0" + hex.Substring(1)).Replace(" ", ""), 16) / 10.0f;
+                                jzs.Add(sign + value.ToString());
                             }
                             Dispatcher.Invoke(new Action(() => {
                             }));
@@ -458,8 +458,8 @@ namespace TalleRel.SubScene2 {
         }
         private async void 设置Click(object sender, MouseButtonEventArgs e) {
             try {
-                int ttest = Convert.ToInt32(numericUpDown1.Text.Trim());
-                if (ttest < 1 || ttest > 247) {
+                int nAddr = Convert.ToInt32(numericUpDown1.Text.Trim());
+                if (nAddr < 1 || nAddr > 247) {
                     MessageBox.Show("设备地址从1到247");
                     return;
                 }
@@ -775,12 +775,12 @@ namespace TalleRel.SubScene2 {
                 } else {
                     string data1 = Common.ByteToHex(data);
                     byteTemp = (byteTemp + " " + data1).Trim();
-                    byte[] byteMaster2 = Common.HextoByte(byteTemp);
+                    byte[] packet = Common.HextoByte(byteTemp);
                     que1.Enqueue(new QueMode() {
                         type = 2,
                         msg = byteTemp
                     });
-                    que.Enqueue(byteMaster2);
+                    que.Enqueue(packet);
                     byteTemp = "";
                 }
             } catch {

@@ -54,7 +54,7 @@ namespace TalleRel.SubScene2
             Quetimer.Interval = 10;
             Quetimer.Elapsed += Quetimer_Elapsed;
             Quetimer.Start();
-            Task t1 = new Task(
+            Task Quetask = new Task(
                 () =>
                 {
                     while (true)
@@ -65,7 +65,7 @@ namespace TalleRel.SubScene2
                         RefreshInfo(o.type, o.msg);
                     }
                 });
-            t1.Start();
+            Quetask.Start();
             //定时
             this.TimerRefreshInfo = new System.Windows.Threading.DispatcherTimer();
             this.TimerRefreshInfo.Interval = TimeSpan.FromMilliseconds(100);
@@ -180,23 +180,23 @@ namespace TalleRel.SubScene2
                     {
                         if (o[1] == 0x03 && o[2] == 0x20)
                         {
-                            List<string> listai = new List<string>();
+                            List<string> temps = new List<string>();
                             for (int i = 0; i < 8; i++)
                             {
                                 string txts = Common.ByteToHex(new byte[] { o[3+i*4], o[4 + i * 4], o[5 + i * 4], o[6 + i * 4] });
                                 string temperature = Common.HexToFloat(txts).ToString("0.000");
-                                listai.Add(temperature);
+                                temps.Add(temperature);
                             }
                             this.Dispatcher.Invoke(() =>
                             {
-                                wen1.Text = listai[0]+" ℃";
-                                wen2.Text = listai[1] + " ℃";
-                                wen3.Text = listai[2] + " ℃";
-                                wen4.Text = listai[3] + " ℃";
-                                wen5.Text = listai[4] + " ℃";
-                                wen6.Text = listai[5] + " ℃";
-                                wen7.Text = listai[6] + " ℃";
-                                wen8.Text = listai[7] + " ℃";
+                                wen1.Text = temps[0]+" ℃";
+                                wen2.Text = temps[1] + " ℃";
+                                wen3.Text = temps[2] + " ℃";
+                                wen4.Text = temps[3] + " ℃";
+                                wen5.Text = temps[4] + " ℃";
+                                wen6.Text = temps[5] + " ℃";
+                                wen7.Text = temps[6] + " ℃";
+                                wen8.Text = temps[7] + " ℃";
                             });
                         }
                     }
@@ -211,7 +211,7 @@ namespace TalleRel.SubScene2
                     {
                         if (o[1] == 0x03 && o[2] == 0x10)
                         {
-                            List<string> listai = new List<string>();
+                            List<string> offsets = new List<string>();
                             for (int i = 0; i < 8; i++)
                             {
                                 string txts = Common.ByteToHex(new byte[] { o[3 + i * 2], o[4 + i * 2] });
@@ -220,19 +220,19 @@ namespace TalleRel.SubScene2
                                 {
                                     fuhao = "-";
                                 }
-                                float temperature = Convert.ToInt32(("0"+txts.Substring(1)).Replace(" ", ""),16) / 10.0f;
-                                listai.Add(fuhao + temperature.ToString());
+                                float offset = Convert.ToInt32(("0"+txts.Substring(1)).Replace(" ", ""),16) / 10.0f;
+                                offsets.Add(fuhao + offset.ToString());
                             }
                             this.Dispatcher.Invoke(() =>
                             {
-                                P1.Text = listai[0];
-                                P2.Text = listai[1];
-                                P3.Text = listai[2];
-                                P4.Text = listai[3];
-                                P5.Text = listai[4];
-                                P6.Text = listai[5];
-                                P7.Text = listai[6];
-                                P8.Text = listai[7];
+                                P1.Text = offsets[0];
+                                P2.Text = offsets[1];
+                                P3.Text = offsets[2];
+                                P4.Text = offsets[3];
+                                P5.Text = offsets[4];
+                                P6.Text = offsets[5];
+                                P7.Text = offsets[6];
+                                P8.Text = offsets[7];
                             });
                         }
                     }
@@ -254,7 +254,7 @@ namespace TalleRel.SubScene2
         {
             try
             {
-                int xx = Convert.ToInt32(textBox1.Text);
+                Convert.ToInt32(textBox1.Text);
             }
             catch
             {
@@ -354,9 +354,9 @@ namespace TalleRel.SubScene2
                         //拼包
                         string txt = Common.ByteToHex(data);
                         byteTemp = (byteTemp + " " + txt).Trim();
-                        byte[] c = Common.HextoByte(byteTemp);
+                        byte[] packet = Common.HextoByte(byteTemp);
                         que1.Enqueue(new QueMode() { type = 2, msg = byteTemp });
-                        que.Enqueue(c);
+                        que.Enqueue(packet);
                         byteTemp = "";
                         return;
                     }
@@ -606,14 +606,14 @@ namespace TalleRel.SubScene2
             TextBox tb = (TextBox)sender;
             try
             {
-                float xx = Convert.ToSingle(tb.Text);
-                if (xx < -20 || xx > 20)
+                float value = Convert.ToSingle(tb.Text);
+                if (value < -20 || value > 20)
                 {
                     tb.Text = "0";
                 }
                 else
                 {
-                    tb.Text = xx.ToString("0.0");
+                    tb.Text = value.ToString("0.0");
                 }
             }
             catch
@@ -723,8 +723,8 @@ namespace TalleRel.SubScene2
         {
             try
             {
-                int ttest = Convert.ToInt32(numericUpDown1.Text.Trim());
-                if (ttest < 1 || ttest > 247)
+                int nAddr = Convert.ToInt32(numericUpDown1.Text.Trim());
+                if (nAddr < 1 || nAddr > 247)
                 {
                     MessageBox.Show("设备地址从1到247");
                     return;
@@ -747,14 +747,14 @@ namespace TalleRel.SubScene2
             if (Common.sp1 == null) return;
             string cmd = ModbusAddr.ToString("X2") + " 10 00 00 00 04 08 ";
             //新地址、波特率、停止位、校验位
-            string t1 = "00 "+ Convert.ToInt32(numericUpDown1.Text.Trim()).ToString("X2");
-            string t4 = "00 " + comboBox7.SelectedIndex.ToString("X2");
-            int tcom = comboBox5.SelectedIndex;
-            if (tcom == 2)
-                tcom=3;
-            string t5 = "00 " + tcom.ToString("X2");
-            string t6 = "00 " + comboBox6.SelectedIndex.ToString("X2");
-            cmd = cmd+t1+" "+t4+" "+t5+" "+t6;
+            string paddr = "00 "+ Convert.ToInt32(numericUpDown1.Text.Trim()).ToString("X2");
+            string pBaudRateIndex = "00 " + comboBox7.SelectedIndex.ToString("X2");
+            int stopIndex = comboBox5.SelectedIndex;
+            if (stopIndex == 2)
+                stopIndex=3;
+            string pStopIndex = "00 " + stopIndex.ToString("X2");
+            string pParityIndex = "00 " + comboBox6.SelectedIndex.ToString("X2");
+            cmd = cmd+paddr+" "+pBaudRateIndex+" "+pStopIndex+" "+pParityIndex;
             cmd = Common.bucrc(cmd);
             WaitFlag = "设置串口信息";
             lbtips.Visibility = Visibility.Visible;

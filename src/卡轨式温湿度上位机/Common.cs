@@ -327,8 +327,7 @@ namespace 卡轨式温湿度上位机
         /// <returns></returns>
         public static string insertSpace(string input,int sublength= 2)
         {
-            string result = Regex.Replace(input, @"(\w{" + sublength.ToString() + "})", "$1 ").Trim(new char[] { ' ' });
-            return result;
+            return Regex.Replace(input, @"(\w{" + sublength + "})", "$1 ").Trim(' ');
         }
         /// <summary>
         /// bytes转 crc 校验结果 (bytes 不含crc 字节)
