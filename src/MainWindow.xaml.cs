@@ -44,7 +44,7 @@ namespace TalleRel
             Image s = (Image)sender;
             s.Stretch = Stretch.Uniform;
         }
-        private void close1_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void closeImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             this.Close();
             e.Handled = true;
@@ -57,7 +57,7 @@ namespace TalleRel
             }
             catch(Exception) { }
         }
-        private void close3_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void minImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             this.WindowState=WindowState.Minimized;
             e.Handled = true;
@@ -65,7 +65,7 @@ namespace TalleRel
         //最大化
         bool _isMaximized = false;
         private double _originalLeft,_originalTop,_originalWidth,_originalHeight;
-        private void close2_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void maxImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (!_isMaximized)
             {
