@@ -3,12 +3,12 @@ namespace TalleRel.SubScene2
     public class QueMode
     {
         /// <summary>
-        /// 点类型，0为引线的点，1竖线捕获点
+        /// 日志类型，0为信息，1为发送，2为接收
         /// </summary>
         public int type { get; set; } = 0;
 
         /// <summary>
-        /// 点明
+        /// 日志内容
         /// </summary>
         public string msg { get; set; }
     }
