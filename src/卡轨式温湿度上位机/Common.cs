@@ -441,7 +441,7 @@ namespace 卡轨式温湿度上位机
             {
                 string reststr = bits.Substring(i, 6);
                 int num = Convert.ToInt32(reststr, 2);
-                if (48 <= num && num <= 57)
+                if (32 <= num && num <= 63)
                 {
                     reststr = "00" + bits.Substring(i, 6);
                 }

@@ -99,13 +99,20 @@ namespace 卡轨式温湿度上位机
         {
             int buffcount = 0;
             int bytescount = 0;
-            while ((bytescount = sp.BytesToRead) > 0)
+            try
             {
-                byte[] bytes = new byte[bytescount];
-                sp.Read(bytes, 0, bytescount);
-                Array.Copy(bytes, 0, buff, buffcount, bytescount);
-                buffcount += bytescount;
-                System.Threading.Thread.Sleep(5);
+                while ((bytescount = sp.BytesToRead) > 0)
+                {
+                    byte[] bytes = new byte[bytescount];
+                    sp.Read(bytes, 0, bytescount);
+                    Array.Copy(bytes, 0, buff, buffcount, bytescount);
+                    buffcount += bytescount;
+                    System.Threading.Thread.Sleep(5);
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                return;  //读取中串口已被关闭
             }
             byte[] receive = new byte[buffcount];
             Array.Copy(buff, 0, receive, 0, buffcount);
