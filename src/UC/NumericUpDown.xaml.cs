@@ -30,7 +30,7 @@ namespace TalleRel.UC
             try
             {
                 int val = Convert.ToInt32(textbox1.Text);
-                if (val < 0)
+                if (val < 1)
                 {
                     textbox1.Text = "1";
                 }

@@ -79,7 +79,7 @@ namespace TalleRel.SubScene
             }
             for (int i = 0; i < MainPanel.Children.Count; i++)
             {
-                if ((MainPanel.Children[i] as MainItem).Name.Contains(searchTxt))
+                if ((MainPanel.Children[i] as MainItem).Name.Contains(searchTxt) || (MainPanel.Children[i] as MainItem).label1.Content.ToString().Contains(searchTxt))
                 {
                     (MainPanel.Children[i] as MainItem).Visibility = Visibility.Visible;
                 }
