@@ -654,6 +654,14 @@ namespace TalleRel.SubScene2
                             WaitFlag = "写偏移8成功";
                         }
                     }
+                    //设置DO
+                    else if (WaitFlag == "设置DO")
+                    {
+                        if (data[1] == 0x06)
+                        {
+                            WaitFlag = "设置DO成功";
+                        }
+                    }
                 }
                 catch { }
             }
@@ -1376,6 +1384,7 @@ namespace TalleRel.SubScene2
 
         #region 自动刷新状态
         bool IsAuto = false;
+        int AutoRound = 0;  //每次勾选加一，旧的轮询见到后退出
         //连续显示
         private async void CircleCheck_Click(object sender, RoutedEventArgs e)
         {
@@ -1397,9 +1406,10 @@ namespace TalleRel.SubScene2
                     return;
                 }
                 IsAuto = true;
+                int round = ++AutoRound;
                 string cmd = "";
                 int ress = 0;
-                while (IsAuto)
+                while (IsAuto && round == AutoRound)
                 {
                     if (Common.sp1 == null || !Common.sp1.GetStatus())
                     {

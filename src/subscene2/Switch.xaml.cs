@@ -133,6 +133,7 @@ namespace TalleRel.SubScene2 {
         int 查询地址 = -1;
         string byteTemp = "";
         bool IsAuto = false;
+        int AutoRound = 0;  //每次勾选加一，旧的轮询见到后退出
 
         bool SC1 = true;
         bool SC2 = true;
@@ -805,9 +806,10 @@ namespace TalleRel.SubScene2 {
                     return;
                 }
                 IsAuto = true;
+                int round = ++AutoRound;
                 string cmd = "";
                 int ress = 0;
-                while (IsAuto) {
+                while (IsAuto && round == AutoRound) {
                     if (Common.sp1 == null || !Common.sp1.GetStatus()) {
                         break;
                     }

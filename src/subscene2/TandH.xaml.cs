@@ -147,7 +147,7 @@ namespace TalleRel.SubScene2
                     }
                 }
             }
-            if (bytewendu != null) {
+            if (bytewendu != null && byteshidu != null) {
                 textBox2.Text = (BitConverter.ToInt16(bytewendu.Reverse().ToArray(),0)/10f).ToString();
                 textBox3.Text = (BitConverter.ToInt16(byteshidu.Reverse().ToArray(), 0) / 10f).ToString();
             }

@@ -916,6 +916,7 @@ namespace TalleRel.SubScene2
             WaitFlag = "";
         }
         bool CircleChecked = false;
+        int CircleRound = 0;  //每次勾选加一，旧的轮询见到后退出
         private void CircleCheck_Click(object sender, RoutedEventArgs e)
         {
             if (CircleCheck.IsChecked == true)
@@ -952,9 +953,10 @@ namespace TalleRel.SubScene2
                     }
                     int intervel = Convert.ToInt32(CircleTime.Text);
                     string cmd = "";
+                    int round = ++CircleRound;
                     Task.Run(async () =>
                     {
-                        while (CircleChecked)
+                        while (CircleChecked && round == CircleRound)
                         {
                             cmd = ModbusAddr.ToString("X2") + " 03 00 50 00 10";
                             cmd = Common.bucrc(cmd);
